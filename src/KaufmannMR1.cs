@@ -194,10 +194,9 @@ namespace IKaufmannActiveXLeser
 		/// <returns>true wenn Seriennummer gleich ist sonst false</returns>
 		public bool CheckSnr(int snr){
 			try{
-				// ReadValue refreshes only the uid and balance. _userNumber still comes from the
-				// last ReadChipInfo, so this compares against that earlier read.
-				ReadValue();
-				if(_userNumber == snr){
+				// ReadChipInfo reads the card again, so a removed or replaced card does not match
+				// the user number of an earlier read.
+				if(ReadChipInfo() == Mr1ErrorResults.OK && _userNumber == snr){
 					return true;
 				}else{
 					return false;
@@ -298,18 +297,19 @@ namespace IKaufmannActiveXLeser
 			int iSkipass = 0;
 			// 1 = Closed Chip   Skipass
 			
-			if(_userNumber > 0){
+			if(_userNumber != 0){
 				iSkipass = 1;
 			}else{
 				iSkipass = 0;
 			}
 			
-			// Field order: skipass flag, user number left-aligned in 18 characters, departments,
-			// group, price list (3 digits each), user number zero-padded to 18 digits, balance in
+			// Field order: skipass flag, user number (unsigned, as a uid with its top bit set reads
+			// negative) left-aligned in 18 characters, departments, group, price list (3 digits
+			// each), the same user number zero-padded to 18 digits, balance in
 			// cents to 9 digits, a fixed 999999999, an empty field, then 0. For example, user 999
 			// with 555 cents gives "...|000000000000000999|000000555|999999999||0".
-			string uebergabestring = 	$"{iSkipass}{dl}{_userNumber.ToString().PadRight(18,' ')}{dl}{_depts:D3}{dl}{_userGroup:D3}" +
-				$"{dl}{_priceList:D3}{dl}{_userNumber:D18}{dl}{_chipValueRow:D9}{dl}{999999999:D9}{dl}{String.Empty}{dl}0";
+			string uebergabestring = 	$"{iSkipass}{dl}{((uint)_userNumber).ToString().PadRight(18,' ')}{dl}{_depts:D3}{dl}{_userGroup:D3}" +
+				$"{dl}{_priceList:D3}{dl}{(uint)_userNumber:D18}{dl}{_chipValueRow:D9}{dl}{999999999:D9}{dl}{String.Empty}{dl}0";
 			return uebergabestring;
 		}
 		
@@ -544,25 +544,30 @@ namespace IKaufmannActiveXLeser
 			_errorText = string.Empty;
 			Mr1ErrorResults result;
 			byte[] data;
-			// This branch has no try/catch, so an exception from the reader reaches the caller.
 			// The uid is copied into _userNumber so the handover line and CheckSnr work on cards
 			// that only have a uid.
 			if(_readOnlyUID){
-				InitChipValues();
-				_mr1.F = 40;
-				result = HandleErrorCodes(_mr1.Transceive());
-				if(result == Mr1ErrorResults.OK){
-					data = new byte[4];
-					if(_mr1.L == 4){
-						for(int i = 0; i < _mr1.L; i++){
-							data[i] = (byte) _mr1.GetDataByte(i);
+				try{
+					InitChipValues();
+					_mr1.F = 40;
+					result = HandleErrorCodes(_mr1.Transceive());
+					if(result == Mr1ErrorResults.OK){
+						data = new byte[4];
+						if(_mr1.L == 4){
+							for(int i = 0; i < _mr1.L; i++){
+								data[i] = (byte) _mr1.GetDataByte(i);
+							}
+							_chipUid = BitConverter.ToInt32(data, 0);
+							_userNumber = _chipUid;
 						}
-						_chipUid = BitConverter.ToInt32(data, 0);
-						_userNumber = _chipUid;
-					}
 					
+					}
+					return result;
+				}catch(Exception ex){
+					_ifExecption = ex;
+					InitChipValues();
+					return Mr1ErrorResults.ExceptionOccurs;
 				}
-				return result;
 			}else{
 				try{
 					_mr1.F = 48;

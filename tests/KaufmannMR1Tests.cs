@@ -12,10 +12,10 @@ namespace IKaufmannActiveXLeser.Tests
     {
         private const int Uid = 305419896;
 
-        private static KaufmannMR1 OpenOnCard(string port, bool onlyUID = false)
+        private static KaufmannMR1 OpenOnCard(string port, bool onlyUID = false, int uid = Uid)
         {
             File.WriteAllText("card_COM" + port + ".txt",
-                $"uid={Uid}\nuser=999\naccount=4711\ngroup=1\npricelist=2\ndepts=3\nobject=258\ncardtype=5\nbalance=555\n");
+                $"uid={uid}\nuser=999\naccount=4711\ngroup=1\npricelist=2\ndepts=3\nobject=258\ncardtype=5\nbalance=555\n");
             KaufmannMR1 reader = new KaufmannMR1(port, onlyUID);
             Assert.Equal(Mr1ErrorResults.OK, reader.OpenReader());
             return reader;
@@ -94,6 +94,12 @@ namespace IKaufmannActiveXLeser.Tests
             Assert.Equal(Mr1ErrorResults.OK, reader.ReadChipInfo());
             Assert.True(reader.CheckSnr(999));
             Assert.False(reader.CheckSnr(998));
+            string card = File.ReadAllText("card_COM17.txt");
+            File.Delete("card_COM17.txt");
+            Assert.False(reader.CheckSnr(999));
+            File.WriteAllText("card_COM17.txt", card.Replace("user=999", "user=998"));
+            Assert.False(reader.CheckSnr(999));
+            Assert.True(reader.CheckSnr(998));
         }
 
         [Fact]
@@ -103,6 +109,11 @@ namespace IKaufmannActiveXLeser.Tests
             Assert.Equal(Mr1ErrorResults.OK, reader.ReadChipInfo());
             Assert.Equal("1|999               |003|001|002|000000000000000999|000000555|999999999||0",
                 reader.GetUebergabeString());
+
+            KaufmannMR1 uidReader = OpenOnCard("22", true, -2);
+            Assert.Equal(Mr1ErrorResults.OK, uidReader.ReadChipInfo());
+            Assert.Equal("1|4294967294        |000|000|000|000000004294967294|000000000|999999999||0",
+                uidReader.GetUebergabeString());
         }
 
         [Fact]
@@ -132,9 +143,10 @@ namespace IKaufmannActiveXLeser.Tests
         [Fact]
         public void ReaderCallAfterCloseGivesExceptionOccurs()
         {
-            KaufmannMR1 reader = OpenOnCard("21");
+            KaufmannMR1 reader = OpenOnCard("21", true);
             Assert.Equal(Mr1ErrorResults.OK, reader.CloseReader());
             Assert.Equal(Mr1ErrorResults.ExceptionOccurs, reader.Poll());
+            Assert.Equal(Mr1ErrorResults.ExceptionOccurs, reader.ReadChipInfo());
             Assert.NotNull(reader.IfExecption);
         }
     }
