@@ -139,8 +139,7 @@ namespace IKaufmannActiveXLeser
             {
                 // The card stores the balance in cents, so a raw value of 555 becomes 5.55;
                 // rounding to three places keeps the double from showing binary noise.
-                double chipValue = Math.Round(Convert.ToDouble(_chipValueRow) / 100.000, 3);
-                return chipValue;
+                return Math.Round(Convert.ToDouble(_chipValueRow) / 100.000, 3);
             }
 		}
 		
@@ -308,9 +307,8 @@ namespace IKaufmannActiveXLeser
 			// each), the same user number zero-padded to 18 digits, balance in
 			// cents to 9 digits, a fixed 999999999, an empty field, then 0. For example, user 999
 			// with 555 cents gives "...|000000000000000999|000000555|999999999||0".
-			string uebergabestring = 	$"{iSkipass}{dl}{((uint)_userNumber).ToString().PadRight(18,' ')}{dl}{_depts:D3}{dl}{_userGroup:D3}" +
+			return $"{iSkipass}{dl}{((uint)_userNumber).ToString().PadRight(18,' ')}{dl}{_depts:D3}{dl}{_userGroup:D3}" +
 				$"{dl}{_priceList:D3}{dl}{(uint)_userNumber:D18}{dl}{_chipValueRow:D9}{dl}{999999999:D9}{dl}{String.Empty}{dl}0";
-			return uebergabestring;
 		}
 		
 		/// <summary>
@@ -540,7 +538,6 @@ namespace IKaufmannActiveXLeser
 		/// <returns></returns>
         public Mr1ErrorResults ReadChipInfo()
         {
-			string tmp = String.Empty;
 			_errorText = string.Empty;
 			Mr1ErrorResults result;
 			byte[] data;
@@ -577,7 +574,6 @@ namespace IKaufmannActiveXLeser
 						if(_mr1.L > 0){
 							for(int i = 0; i < _mr1.L; i++){
 								data[i] = (byte) _mr1.GetDataByte(i);
-								tmp += _mr1.GetDataByte(i).ToString() + " ";
 							}
 							// Record layout for command 48: bytes 0-3 chip uid, 4-7 user number,
 							// 8-11 account, 12 user group, 13 price list, 14 departments, 17-18
@@ -614,7 +610,6 @@ namespace IKaufmannActiveXLeser
 		/// <returns></returns>
         public Mr1ErrorResults ReadValue()
         {
-			string tmp = string.Empty;
 			try{
 				_mr1.F = 49;
 				Mr1ErrorResults result = HandleErrorCodes(_mr1.Transceive());
@@ -624,7 +619,6 @@ namespace IKaufmannActiveXLeser
 					if(_mr1.L > 0){
 						for(int i = 0; i < _mr1.L; i++){
 							data[i] = (byte) _mr1.GetDataByte(i);
-							tmp += _mr1.GetDataByte(i).ToString() + " ";
 						}
 						// The value reply carries the uid in bytes 0-3 and the raw cent balance in
 						// bytes 4-7, so it needs at least 8 bytes.
@@ -648,7 +642,6 @@ namespace IKaufmannActiveXLeser
 		/// <returns></returns>
         public Mr1ErrorResults WriteValue(int valueToChange, bool aufwerten, int uniqueID)
         {
-			string tmp = string.Empty;
 			try{
                 _mr1.F = 50;
 				byte[] uidFavorit = BitConverter.GetBytes(uniqueID);
@@ -661,22 +654,19 @@ namespace IKaufmannActiveXLeser
                 for (int i=0;i< (4+4+1);i++)
 		{
 				if(i < 4){
-					int i2 = uidFavorit[i1];
-					_mr1.SetDataByte(i2, i);
+					_mr1.SetDataByte(uidFavorit[i1], i);
 					i1++;
 				}
 				// Resetting i1 here makes the amount bytes start at changeValue[0]; without it
 				// they would read past the end of the 4-byte array.
 				if(i == 4){
 					i1 = 0;
-					int i2 = debit;
-					_mr1.SetDataByte(i2, i);					
+					_mr1.SetDataByte(debit, i);					
 				}
 					
 				if(i > 4){
 					
-					int i2 = changeValue[i1];
-					_mr1.SetDataByte(i2, i);
+					_mr1.SetDataByte(changeValue[i1], i);
 					i1++;
 				}
 
