@@ -644,34 +644,34 @@ namespace IKaufmannActiveXLeser
         {
 			try{
                 _mr1.F = 50;
-				byte[] uidFavorit = BitConverter.GetBytes(uniqueID);
-				byte debit = 0;
+				byte[] uidBytes = BitConverter.GetBytes(uniqueID);
+				byte topUpFlag = 0;
 				byte[] changeValue;
-				if(aufwerten) debit = 1;
+				if(aufwerten) topUpFlag = 1;
 				changeValue = BitConverter.GetBytes(valueToChange);
-				// i1 indexes the source array, while i is the position in the frame.
-				int i1 = 0;
+				// sourceIndex is the position in uidBytes or changeValue, i the position in the frame.
+				int sourceIndex = 0;
                 for (int i=0;i< (4+4+1);i++)
 		{
 				if(i < 4){
-					_mr1.SetDataByte(uidFavorit[i1], i);
-					i1++;
+					_mr1.SetDataByte(uidBytes[sourceIndex], i);
+					sourceIndex++;
 				}
-				// Resetting i1 here makes the amount bytes start at changeValue[0]; without it
+				// Resetting sourceIndex here makes the amount bytes start at changeValue[0]; without it
 				// they would read past the end of the 4-byte array.
 				if(i == 4){
-					i1 = 0;
-					_mr1.SetDataByte(debit, i);					
+					sourceIndex = 0;
+					_mr1.SetDataByte(topUpFlag, i);					
 				}
 					
 				if(i > 4){
 					
-					_mr1.SetDataByte(changeValue[i1], i);
-					i1++;
+					_mr1.SetDataByte(changeValue[sourceIndex], i);
+					sourceIndex++;
 				}
 
                 }
-                WriteChipLog("WriteValue : ID: " + uniqueID.ToString() + " WertVeränderung: " + valueToChange.ToString() + " Aufwerten: " + debit.ToString());
+                WriteChipLog("WriteValue : ID: " + uniqueID.ToString() + " WertVeränderung: " + valueToChange.ToString() + " Aufwerten: " + topUpFlag.ToString());
 				return HandleErrorCodes(_mr1.Transceive());
 			}catch(Exception ex){
 				_ifExecption = ex;
