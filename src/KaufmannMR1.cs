@@ -443,11 +443,7 @@ namespace IKaufmannActiveXLeser
 				_errorText = String.Empty;
 				Mr1ErrorResults result = HandleErrorCodes(_mr1.PortClose());
 				// The open flag is cleared whether or not the port closed cleanly.
-				if(result == Mr1ErrorResults.OK){
-					_isReaderOpen = false;
-				}else{
-					_isReaderOpen = false;
-				}
+				_isReaderOpen = false;
                 InitChipValues();
 				// After closing, _mr1 is null, so every later reader call throws and returns
 				// ExceptionOccurs. A new instance is needed to read again.
